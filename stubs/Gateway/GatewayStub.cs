@@ -9,6 +9,7 @@ namespace DorroBex.Stubs;
 public static class GatewayStub
 {
     private const string SessionCookie = "gw_session", TrustCookie = "gw_trust", CookiePath = "/vdi";
+    private const string Expired = "Your sign-in has expired - sign in again.";
 
     private sealed class Account
     {
@@ -65,10 +66,8 @@ public static class GatewayStub
                 var me = new JsonObject
                 {
                     ["state"] = s?.State ?? "signin", ["user"] = s?.Account.User ?? "", ["display"] = (string?)s?.Account.Data["display"] ?? "",
-                    ["brand"] = data["brand"]!.DeepClone(), ["banner"] = data["banner"]!.DeepClone(), ["idleMin"] = data["idleMin"]!.DeepClone(),
-                    ["ackRequired"] = data["ackRequired"]!.DeepClone(), ["trustedDevice"] = data["trustedDevice"]!.DeepClone(),
-                    ["demo"] = data["demo"]!.DeepClone(),
                 };
+                foreach (var k in new[] { "brand", "banner", "idleMin", "ackRequired", "trustedDevice", "demo" }) me[k] = data[k]!.DeepClone();
                 // Demo users all share one password, which the sign-in screen shows.
                 if ((bool)data["demo"]!)
                 {
@@ -157,7 +156,7 @@ public static class GatewayStub
         {
             lock (gate)
             {
-                if (SignedIn(ctx) is not { } s) return Error(401, "Your sign-in has expired - sign in again.");
+                if (SignedIn(ctx) is not { } s) return Error(401, Expired);
                 var list = new JsonArray();
                 foreach (var it in items)
                 {
@@ -178,7 +177,7 @@ public static class GatewayStub
         {
             lock (gate)
             {
-                if (SignedIn(ctx) is not { } s) return Error(401, "Your sign-in has expired - sign in again.");
+                if (SignedIn(ctx) is not { } s) return Error(401, Expired);
                 var key = (string?)body["key"] ?? "";
                 if (!items.Any(i => (string)i["key"]! == key)) return Error(404, "This desktop or app is not available.");
                 if ((bool?)body["on"] == true) s.Account.Fav.Add(key); else s.Account.Fav.Remove(key);
@@ -190,7 +189,7 @@ public static class GatewayStub
         {
             lock (gate)
             {
-                if (SignedIn(ctx) is not { } s) return Error(401, "Your sign-in has expired - sign in again.");
+                if (SignedIn(ctx) is not { } s) return Error(401, Expired);
                 return Results.Json(new JsonObject { ["events"] = new JsonArray(s.Account.Events.Select(e => e.DeepClone()).ToArray()) });
             }
         });
@@ -199,7 +198,7 @@ public static class GatewayStub
         {
             lock (gate)
             {
-                if (SignedIn(ctx) is not { } s) return Error(401, "Your sign-in has expired - sign in again.");
+                if (SignedIn(ctx) is not { } s) return Error(401, Expired);
                 var it = items.FirstOrDefault(i => (string?)i["poolId"] == (string?)body["poolId"] && (string?)i["appId"] == (string?)body["appId"]);
                 if (it == null) return Error(404, "This desktop or app is not available.");
                 var a = s.Account;
