@@ -90,14 +90,15 @@ public sealed class LaunchDialog : Window
             sp.Children.Add(ack);
         }
 
-        // HTML5 is always offered; RDP and SPICE are only what admin has switched on.
+        // The policy lists the clients offered: HTML5, and RDP and SPICE where admin has switched
+        // them on.
         var offered = Json.Arr(pol, "clients").Where(x => x.ValueKind == JsonValueKind.String)
             .Select(x => x.GetString()!).Where(x => x is "html5" or "rdp" or "spice").ToList();
         // Unknown or non-string entries are dropped; if nothing is left, HTML5 is the only choice.
         if (offered.Count == 0) offered.Add("html5");
         var radios = new List<RadioButton>();
-        // With a single client there is no choice to show, and the Connect handler falls back to
-        // "html5".
+        // With a single client there is no choice to show, and the Connect handler uses that
+        // client.
         if (offered.Count > 1)
         {
             sp.Children.Add(new TextBlock { Text = "Open with", Style = (Style)Application.Current.FindResource("Lbl") });
@@ -181,7 +182,7 @@ public sealed class LaunchDialog : Window
             Keyboard = ((ComboBoxItem)kb.SelectedItem).Tag as string ?? "";
             Settings.Keyboard = Keyboard;
             var sel = radios.FirstOrDefault(r => r.IsChecked == true);
-            Client = sel != null ? (string)sel.Tag! : "html5";
+            Client = sel != null ? (string)sel.Tag! : offered[0];
             DialogResult = true;
         };
         sp.Children.Add(Ui.Buttons(cancel, go));

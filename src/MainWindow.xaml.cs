@@ -308,10 +308,11 @@ public partial class MainWindow : Window
     {
         CloseAllSessions();
         // Local sign-out continues even without a client. Me() is then re-read so Route gets the
-        // gateway's signed-out state. If that call fails, the old _me is kept.
+        // gateway's signed-out state. If that call fails, the old _me is kept for the brand and
+        // sign-in is shown, because its state would route back to the signed-in views.
         if (_gw != null) await _gw.Logout();
         _items.Clear();
-        try { _me = await _gw!.Me(); } catch (GatewayException) { }
+        try { _me = await _gw!.Me(); } catch (GatewayException) { ShowSignIn(note ?? "You are signed out."); return; }
         Route(note ?? "You are signed out.");
     }
 

@@ -168,7 +168,9 @@ public sealed class SessionWindow : Window
         core.NavigationCompleted += (_, e) =>
         {
             // The message overlay is hidden on success. On failure the view is hidden again and
-            // the error status is shown in its place.
+            // the error status is shown in its place, except for a navigation cancelled above
+            // (a link outside the gateway), which leaves the page already shown as it is.
+            if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled && _web.Visibility == Visibility.Visible) return;
             _msg.Visibility = Visibility.Collapsed;
             _web.Visibility = Visibility.Visible;
             if (!e.IsSuccess)

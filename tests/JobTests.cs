@@ -181,6 +181,8 @@ public class JobTests
         await gw.Login("carla", "Demo-2026");
         await stub.DisposeAsync();
         await gw.Logout();
+        // Sign-out then shows sign-in from this failure, not from the old state.
+        await Assert.ThrowsAsync<GatewayException>(() => gw.Me());
     }
 
     [Fact]
