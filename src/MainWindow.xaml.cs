@@ -312,8 +312,9 @@ public partial class MainWindow : Window
         // sign-in is shown, because its state would route back to the signed-in views.
         if (_gw != null) await _gw.Logout();
         _items.Clear();
-        try { _me = await _gw!.Me(); } catch (GatewayException) { ShowSignIn(note ?? "You are signed out."); return; }
-        Route(note ?? "You are signed out.");
+        note ??= "You are signed out.";
+        try { _me = await _gw!.Me(); } catch (GatewayException) { ShowSignIn(note); return; }
+        Route(note);
     }
 
     /// <summary>
