@@ -9,7 +9,7 @@ namespace DorroBex.Stubs;
 public static class GatewayStub
 {
     private const string SessionCookie = "gw_session", TrustCookie = "gw_trust", CookiePath = "/vdi";
-    private const string Expired = "Your sign-in has expired - sign in again.";
+    private const string Expired = "Your sign-in has expired - sign in again.", NotAvailable = "This desktop or app is not available.";
 
     private sealed class Account
     {
@@ -179,7 +179,7 @@ public static class GatewayStub
             {
                 if (SignedIn(ctx) is not { } s) return Error(401, Expired);
                 var key = (string?)body["key"] ?? "";
-                if (!items.Any(i => (string)i["key"]! == key)) return Error(404, "This desktop or app is not available.");
+                if (!items.Any(i => (string)i["key"]! == key)) return Error(404, NotAvailable);
                 if ((bool?)body["on"] == true) s.Account.Fav.Add(key); else s.Account.Fav.Remove(key);
                 return Results.Json(new { });
             }
@@ -200,7 +200,7 @@ public static class GatewayStub
             {
                 if (SignedIn(ctx) is not { } s) return Error(401, Expired);
                 var it = items.FirstOrDefault(i => (string?)i["poolId"] == (string?)body["poolId"] && (string?)i["appId"] == (string?)body["appId"]);
-                if (it == null) return Error(404, "This desktop or app is not available.");
+                if (it == null) return Error(404, NotAvailable);
                 var a = s.Account;
                 string key = (string)it["key"]!, name = (string)it["name"]!, host = (string)it["host"]!;
                 // A recorded item needs the user's tick where the account asks for it.
