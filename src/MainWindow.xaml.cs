@@ -97,7 +97,7 @@ public partial class MainWindow : Window
         // see why connecting failed.
         if (Settings.GatewayLocked && _gw != null && string.IsNullOrEmpty(error))
         {
-            MessageBox.Show(this, "The gateway address is set by your IT department.", "TRINITY Workspace");
+            MessageBox.Show(this, "The gateway address is set by your IT department.", AppInfo.Name);
             return;
         }
         // Prefers the live client's scheme, host and port over the saved setting, so the box shows
@@ -142,9 +142,9 @@ public partial class MainWindow : Window
         var title = Json.Str(brand, "title", "Workspace");
         inTitle.Text = title;
         wsTitle.Text = title;
-        Title = title + " - TRINITY Workspace";
+        Title = title + " - " + AppInfo.Name;
         inGw.Text = _gw!.Base.Host;
-        wsGw.Text = _gw.Base.Host + "  |  TRINITY Workspace 1.2.2";
+        wsGw.Text = _gw.Base.Host + "  |  " + AppInfo.Name + " " + AppInfo.Version;
         var accent = Json.Str(brand, "accent", "");
         // Only a "#" followed by exactly six hex digits is accepted. Anything else leaves the
         // current accent, so ConvertFromString never sees input it could throw on.
@@ -276,7 +276,7 @@ public partial class MainWindow : Window
             // 2. A missing count is read as -1 and skipped.
             if (_recovery && left >= 0 && left < 3)
                 MessageBox.Show(this, "Only " + left + " recovery codes are left - ask your IT department to reset your authenticator.",
-                                "TRINITY Workspace", MessageBoxButton.OK, MessageBoxImage.Warning);
+                                AppInfo.Name, MessageBoxButton.OK, MessageBoxImage.Warning);
             _me = await _gw.Me();
             Route();
         }
@@ -327,7 +327,7 @@ public partial class MainWindow : Window
     {
         // Closing the main window with sessions open asks first. Cancelling keeps everything open.
         if (Sessions.Count > 0 && MessageBox.Show(this, Sessions.Count + " session window(s) are open. Close them? Your desktops keep running - you can resume them later.",
-            "TRINITY Workspace", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
+            AppInfo.Name, MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
         { e.Cancel = true; return; }
         CloseAllSessions();
     }
@@ -600,7 +600,7 @@ public partial class MainWindow : Window
             cm.Items.Add(gwi);
         }
         var ab = new MenuItem { Header = "About" };
-        ab.Click += (s, e) => MessageBox.Show(this, "TRINITY Workspace 1.2.2\n\nGateway: " + _gw?.Base + "\n\nEvery session is recorded by the gateway for security and compliance.", "TRINITY Workspace");
+        ab.Click += (s, e) => MessageBox.Show(this, AppInfo.Name + " " + AppInfo.Version + "\n\nGateway: " + _gw?.Base + "\n\nEvery session is recorded by the gateway for security and compliance.", AppInfo.Name);
         cm.Items.Add(ab);
         cm.Items.Add(new Separator());
         var so = new MenuItem { Header = "Sign out" };
