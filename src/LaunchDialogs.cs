@@ -142,7 +142,6 @@ public sealed class LaunchDialog : Window
 
         // What the session this opens is actually allowed to do. Shown as plain words rather
         // than toggles, because this is information the user needs, not a preference.
-        var pol2 = Json.Obj(it, "policy");
         var rules = new WrapPanel { Margin = new Thickness(0, 4, 0, 0) };
         var caps = new[] { new[] { "clipIn", "Paste into the desktop" }, new[] { "clipOut", "Copy from the desktop" },
             new[] { "upload", "Upload files" }, new[] { "download", "Download files" },
@@ -151,7 +150,7 @@ public sealed class LaunchDialog : Window
         foreach (var c in caps)
         {
             // A capability missing from the policy shows as off.
-            var on = Json.Bool(pol2, c[0]);
+            var on = Json.Bool(pol, c[0]);
             rules.Children.Add(new Border
             {
                 Background = new SolidColorBrush(on ? Color.FromRgb(0xE7, 0xF6, 0xEC) : Color.FromRgb(0xEE, 0xF1, 0xF6)),
@@ -164,7 +163,7 @@ public sealed class LaunchDialog : Window
             });
         }
         sp.Children.Add(rules);
-        var camNote = Json.Str(pol2, "cameraNote");
+        var camNote = Json.Str(pol, "cameraNote");
         if (camNote.Length > 0) sp.Children.Add(Ui.Text(camNote, 12, false, Ui.Res("Mut")));
 
         var cancel = new Button { Content = "Cancel", IsCancel = true };
