@@ -31,8 +31,7 @@ public static class Settings
             // former MWSMON keys. Existing managed settings are not silently dropped.
             if (key.Contains(@"\TRINITY\"))
             {
-                using var bk2 = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64);
-                using var k2 = bk2.OpenSubKey(key.Replace(@"\TRINITY\", @"\MWSMON\"));
+                using var k2 = bk.OpenSubKey(key.Replace(@"\TRINITY\", @"\MWSMON\"));
                 var v2 = k2?.GetValue(name);
                 return v2 == null ? null : Convert.ToString(v2);
             }
