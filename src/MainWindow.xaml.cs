@@ -53,7 +53,7 @@ public partial class MainWindow : Window
             // Auto-submits only when exactly six digits are typed, counting digits alone, so "123
             // 456" qualifies. Checking bTotp.IsEnabled stops a second Verify while one is in
             // flight.
-            if (tCode.Text.Where(char.IsDigit).ToArray().Length == 6 && bTotp.IsEnabled)
+            if (tCode.Text.Count(char.IsDigit) == 6 && bTotp.IsEnabled)
                 await Verify();
         };
         // The query is trimmed and lower-cased once here so that Render can compare it against
@@ -78,7 +78,7 @@ public partial class MainWindow : Window
 
     private void Show(FrameworkElement v)
     {
-        foreach (FrameworkElement x in new FrameworkElement[] { vGw, vIn, vTotp, vEnrol, vBusy, vWs })
+        foreach (var x in new FrameworkElement[] { vGw, vIn, vTotp, vEnrol, vBusy, vWs })
             x.Visibility = x == v ? Visibility.Visible : Visibility.Collapsed;
     }
     private static void Msg(Border b, TextBlock t, string? text)
@@ -372,7 +372,7 @@ public partial class MainWindow : Window
             var b = new System.Windows.Controls.Primitives.ToggleButton { Content = label, Style = (Style)FindResource("Chip"), IsChecked = _filter == key, Tag = key };
             // Chips are rebuilt on every click so that exactly one toggle shows as checked,
             // matching _filter.
-            b.Click += (s, __) => { _filter = (string)((System.Windows.Controls.Primitives.ToggleButton)s).Tag; Chips(); Render(); };
+            b.Click += (_, __) => { _filter = (string)b.Tag; Chips(); Render(); };
             wsChips.Children.Add(b);
         }
     }
