@@ -562,11 +562,11 @@ public partial class MainWindow : Window
             menu.Items.Add(f);
             card.ContextMenu = menu;
         }
-        AutomationProperties(card, Json.Str(it, "name"));
+        SetAutomationName(card, Json.Str(it, "name"));
         return card;
     }
 
-    private static void AutomationProperties(UIElement e, string name) => System.Windows.Automation.AutomationProperties.SetName(e, name);
+    private static void SetAutomationName(UIElement e, string name) => AutomationProperties.SetName(e, name);
 
     private Border Badge(string text, string bg, string fg) => new()
     {
