@@ -10,6 +10,8 @@ public static class GatewayStub
 {
     private const string SessionCookie = "gw_session", TrustCookie = "gw_trust", CookiePath = "/vdi";
     private const string Expired = "Your sign-in has expired - sign in again.", NotAvailable = "This desktop or app is not available.";
+    // The one authenticator code the demo accepts, at sign-in and at enrolment alike.
+    private const string DemoCode = "000000", WrongCode = "That code is not right - try again.";
 
     private sealed class Account
     {
@@ -110,7 +112,7 @@ public static class GatewayStub
                 var answer = new JsonObject();
                 // Each recovery code works once; the answer says how many are left.
                 if (s.Account.Recovery.Remove(code)) answer["recoveryLeft"] = s.Account.Recovery.Count;
-                else if (code != "000000") return Error(401, "That code is not right - try again.");
+                else if (code != DemoCode) return Error(401, WrongCode);
                 s.State = "ok";
                 if ((bool?)body["remember"] == true && (bool)data["trustedDevice"]!)
                 {
@@ -127,7 +129,7 @@ public static class GatewayStub
             lock (gate)
             {
                 if (Current(ctx) is not { State: "enrol" } s) return Error(401, "There is no authenticator to set up.");
-                if (((string?)body["code"] ?? "").Replace(" ", "") != "000000") return Error(401, "That code is not right - try again.");
+                if (((string?)body["code"] ?? "").Replace(" ", "") != DemoCode) return Error(401, WrongCode);
                 // From now on this user is asked for a code at sign-in.
                 s.Account.Data["twoStep"] = "totp";
                 s.State = "ok";
